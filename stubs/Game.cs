@@ -130,7 +130,7 @@ public static class UnifiedPopup
 public class Character : MonoBehaviour
 {
     public float m_health = 10;
-    internal int m_level = 1;
+    private int m_level = 1;
     private float maxHealth, health;
     private void Awake() { maxHealth = GetMaxHealthBase(); health = maxHealth; }
     public static List<Character> GetAllCharacters() => FindObjectsByType<Character>(FindObjectsSortMode.None).ToList();
@@ -147,6 +147,7 @@ public class Character : MonoBehaviour
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private float GetMaxHealthBase() => m_health * m_level;
+    public int GetLevel() => m_level;
     public float GetMaxHealth() => maxHealth;
     public void SetHealth(float value) => health = value;
     public float GetHealthPercentage() => health / maxHealth;
@@ -216,7 +217,7 @@ public class Growup : MonoBehaviour
         Character cub = GetComponent<Character>();
         Character adult = Instantiate(m_grownPrefab, transform.position, transform.rotation).GetComponent<Character>();
         if (m_inheritTame && cub.IsTamed()) adult.SetTamed(true);
-        adult.SetLevel(cub.m_level);
+        adult.SetLevel(cub.GetLevel());
         ZNetScene.instance.Destroy(gameObject);
     }
 }

@@ -152,7 +152,8 @@ namespace WolfShrine.Tests
             Step(2);
             Character cub = Cub();
             Assert.True(cub.IsTamed());
-            Assert.Equal(20 * 2 * 3, cub.GetMaxHealth()); // base 20 at level 2, times 3
+            Assert.Equal(2, cub.GetLevel());
+            Assert.Equal(20 * 2 * 3, cub.GetMaxHealth());
             Assert.Equal(1, cub.GetHealthPercentage());
             Assert.Equal(10, Count(player, "WolfMeat"));
 

@@ -99,7 +99,7 @@ public class Localization
     public string Localize(string text) => words.Aggregate(text, (t, w) => t.Replace(w.Key, w.Value));
 }
 
-public static class MessageHud { public enum MessageType { TopLeft, Center } }
+public static class MessageHud { public enum MessageType { Center } }
 
 public static class Utils
 {
@@ -161,7 +161,7 @@ public class Humanoid : Character
 
 public class Player : Humanoid
 {
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild, IsKnown }
     public static Player m_localPlayer;
     private static long count;
     private readonly long playerID = ++count;

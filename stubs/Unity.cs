@@ -161,9 +161,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool awake;
         /// <summary>Runs the routine to its first yield, then one step a frame.</summary>
@@ -260,8 +258,8 @@ namespace UnityEngine
     }
 
     public struct RaycastHit { public Vector3 point; }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum QueryTriggerInteraction { Ignore }
+    public enum FindObjectsSortMode { None }
 
     /// <summary>The only terrain is a flat ground at y = 0.</summary>
     public static class Physics
@@ -324,7 +322,7 @@ namespace UnityEngine
     public class Collider : Component { }
     public class MeshCollider : Collider { public Mesh sharedMesh; }
     public class Rigidbody : Component { }
-    public class Light : Behaviour { public Color color; public float range = 10, intensity = 1; }
+    public class Light : Component { public Color color; public float range = 10, intensity = 1; }
 
-    namespace Rendering { public enum ShadowCastingMode { Off, On } }
+    namespace Rendering { public enum ShadowCastingMode { Off } }
 }

@@ -281,7 +281,8 @@ public class Inventory
         item.m_stack = amount;
         items.Add(item);
     }
-    internal int CountItems(string name) => items.Where(i => Utils.GetPrefabName(i.m_dropPrefab) == name).Sum(i => i.m_stack);
+    internal List<ItemDrop.ItemData> Stacks(string name) => items.Where(i => Utils.GetPrefabName(i.m_dropPrefab) == name).ToList();
+    internal int CountItems(string name) => Stacks(name).Sum(i => i.m_stack);
 }
 
 public class ItemDrop : MonoBehaviour
@@ -402,7 +403,7 @@ public static class Host
         foreach (Piece.Requirement requirement in piece.m_resources)
         {
             int left = requirement.m_amount;
-            foreach (ItemDrop.ItemData item in inventory.GetAllItems().Where(i => Utils.GetPrefabName(i.m_dropPrefab) == requirement.m_resItem.name).ToList())
+            foreach (ItemDrop.ItemData item in inventory.Stacks(requirement.m_resItem.name))
             {
                 int take = Math.Min(left, item.m_stack);
                 inventory.RemoveItem(item, take);

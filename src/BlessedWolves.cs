@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Jotunn.Managers;
 using System;
 using UnityEngine;
 

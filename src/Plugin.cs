@@ -8,7 +8,6 @@ using Jotunn.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using UnityEngine;
 
 namespace WolfShrine

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using UnityEngine;
-using WolfShrine;
 using Xunit;
 
 // The stand-ins hold static state, so tests run one at a time.

@@ -77,7 +77,7 @@ namespace WolfShrine
             // nothing.
             foreach (ZDOID stale in new List<ZDOID>(observed.Keys)) if (!seen.Contains(stale)) observed.Remove(stale);
         }
-        internal static bool IsShrine(Piece piece) { return piece && Utils.GetPrefabName(piece.gameObject) == "WolfShrine_AltarOfThePack"; }
+        internal static bool IsShrine(Piece piece) { return piece && Utils.GetPrefabName(piece.gameObject) == ShrinePrefab.Name; }
     }
 
     [HarmonyPatch(typeof(Tameable), nameof(Tameable.Interact))]

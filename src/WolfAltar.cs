@@ -247,7 +247,7 @@ namespace WolfShrine
             {
                 // A cub already carrying this token was spawned by an earlier attempt that did not
                 // finish, so it is reused rather than duplicated.
-                Character cub = Character.GetAllCharacters().FirstOrDefault(c => c && c.GetComponent<ZNetView>() && c.GetComponent<ZNetView>().IsValid() && c.GetComponent<ZNetView>().GetZDO().GetString("wolfshrine.birth","") == token);
+                Character cub = Character.GetAllCharacters().FirstOrDefault(c => c && c.GetComponent<ZNetView>() && c.GetComponent<ZNetView>().IsValid() && c.GetComponent<ZNetView>().GetZDO().GetString(BlessedWolves.BirthKey,"") == token);
                 if (!cub)
                 {
                     // With no free spot the ritual stays pending until a later check.
@@ -256,7 +256,7 @@ namespace WolfShrine
                     GameObject created = Instantiate(prefab, point, transform.rotation);
                     // The birth tag is set right after spawning, and a cub that fails validation
                     // is destroyed so it can never be matched.
-                    try { cub = created.GetComponent<Character>(); ZNetView cubView = created.GetComponent<ZNetView>(); if (!cub || !cubView || !cubView.IsValid() || !cubView.IsOwner()) throw new InvalidOperationException("Spawned cub is not a valid owned Character."); cubView.GetZDO().Set("wolfshrine.birth", token); }
+                    try { cub = created.GetComponent<Character>(); ZNetView cubView = created.GetComponent<ZNetView>(); if (!cub || !cubView || !cubView.IsValid() || !cubView.IsOwner()) throw new InvalidOperationException("Spawned cub is not a valid owned Character."); cubView.GetZDO().Set(BlessedWolves.BirthKey, token); }
                     catch { ZNetScene.instance.Destroy(created); throw; }
                 }
                 // If no bonus was stored, a multiplier of 3 is used.
@@ -307,7 +307,7 @@ namespace WolfShrine
             if (!view || !view.IsValid() || !view.IsOwner()) return;
             var data = view.GetZDO(); var token = data.GetString(Pending, ""); if (token.Length == 0) return;
             // Preserve a live cub birth record; never duplicate or erase it if the shrine disappears mid-finalization.
-            if (Character.GetAllCharacters().Any(c => c && c.GetComponent<ZNetView>() && c.GetComponent<ZNetView>().IsValid() && c.GetComponent<ZNetView>().GetZDO().GetString("wolfshrine.birth","") == token)) return;
+            if (Character.GetAllCharacters().Any(c => c && c.GetComponent<ZNetView>() && c.GetComponent<ZNetView>().IsValid() && c.GetComponent<ZNetView>().GetZDO().GetString(BlessedWolves.BirthKey,"") == token)) return;
             // Pending is cleared before dropping, so the refund runs at most once, even when the
             // paid record is unreadable.
             var costs = RitualPolicy.Recipe(data.GetString(Paid, "")); data.Set(Pending, "");

@@ -174,14 +174,14 @@ namespace WolfShrine
                         new RequirementConfig("Silver", 5, 0, true),
                         new RequirementConfig("TrophyWolf", 1, 0, true) }
                 });
-                GameObject child = piece.PiecePrefab;
-                child.GetComponent<Piece>().m_icon = trophy.GetComponent<ItemDrop>().m_itemData.GetIcon();
-                child.GetComponent<Piece>().m_craftingStation = null;
-                child.GetComponent<Piece>().m_groundOnly = false;
-                WearNTear wear = child.GetComponent<WearNTear>();
+                GameObject prefab = piece.PiecePrefab;
+                prefab.GetComponent<Piece>().m_icon = trophy.GetComponent<ItemDrop>().m_itemData.GetIcon();
+                prefab.GetComponent<Piece>().m_craftingStation = null;
+                prefab.GetComponent<Piece>().m_groundOnly = false;
+                WearNTear wear = prefab.GetComponent<WearNTear>();
                 // Picks the largest mesh that can be rendered and has no flat axis, because
                 // StoneBlock divides by each bounds dimension.
-                MeshFilter source = (wear && wear.m_new ? wear.m_new : child).GetComponentsInChildren<MeshFilter>(true)
+                MeshFilter source = (wear && wear.m_new ? wear.m_new : prefab).GetComponentsInChildren<MeshFilter>(true)
                     .Where(f => f.sharedMesh && f.GetComponent<MeshRenderer>() && f.sharedMesh.bounds.size.x > 0.001f
                         && f.sharedMesh.bounds.size.y > 0.001f && f.sharedMesh.bounds.size.z > 0.001f)
                     .OrderByDescending(f => f.sharedMesh.bounds.size.sqrMagnitude)
@@ -189,14 +189,14 @@ namespace WolfShrine
                 if (source)
                 {
                     // Altar body, capstone and headstone shaped from the native stone mesh.
-                    StoneBlock(child.transform, "Hewn altar body", source, new Vector3(0, .48f, 0), new Vector3(1.42f, .52f, 1.04f), .72f);
-                    StoneBlock(child.transform, "Offering capstone", source, new Vector3(0, .79f, -.04f), new Vector3(1.66f, .18f, 1.25f), .80f);
-                    StoneBlock(child.transform, "Wolf headstone", source, new Vector3(0, 1.18f, .43f), new Vector3(1.16f, 1.05f, .25f), .66f);
+                    StoneBlock(prefab.transform, "Hewn altar body", source, new Vector3(0, .48f, 0), new Vector3(1.42f, .52f, 1.04f), .72f);
+                    StoneBlock(prefab.transform, "Offering capstone", source, new Vector3(0, .79f, -.04f), new Vector3(1.66f, .18f, 1.25f), .80f);
+                    StoneBlock(prefab.transform, "Wolf headstone", source, new Vector3(0, 1.18f, .43f), new Vector3(1.16f, 1.05f, .25f), .66f);
                 }
                 else Plugin.Log.LogWarning("Native stone mesh unavailable; retaining native altar base instead of preventing shrine registration.");
                 Transform anchor = trophy.transform.Find("attach") ?? trophy.transform.Find("visual") ?? trophy.GetComponentInChildren<Renderer>(true)?.transform;
                 if (!anchor) throw new InvalidOperationException("Wolf trophy has no safe detachable visual.");
-                GameObject visual = UnityEngine.Object.Instantiate(anchor.gameObject, child.transform, false);
+                GameObject visual = UnityEngine.Object.Instantiate(anchor.gameObject, prefab.transform, false);
                 visual.name = "Shrine wolf trophy";
                 // The trophy sits on the headstone when the stone blocks were built, or lower on
                 // the bare base otherwise.
@@ -211,16 +211,16 @@ namespace WolfShrine
                 foreach (Renderer r in visual.GetComponentsInChildren<Renderer>(true))
                     r.sharedMaterials = r.sharedMaterials.Select(m => Matte(m, 1)).ToArray();
                 visual.SetActive(true);
-                if (source) Runes(child.transform);
+                if (source) Runes(prefab.transform);
                 GameObject lightObject = new GameObject("Shrine light");
-                lightObject.transform.SetParent(child.transform, false);
+                lightObject.transform.SetParent(prefab.transform, false);
                 lightObject.transform.localPosition = new Vector3(0, 1.05f, -.48f);
                 Light shrineLight = lightObject.AddComponent<Light>();
                 shrineLight.color = new Color(.16f, .42f, .66f);
                 shrineLight.range = 1.6f;
                 shrineLight.intensity = .12f;
                 // The component is added before AddPiece so the registered prefab carries it.
-                child.AddComponent<WolfAltar>();
+                prefab.AddComponent<WolfAltar>();
                 if (!PieceManager.Instance.AddPiece(piece)) throw new InvalidOperationException("Shrine piece registration rejected.");
                 Plugin.Log.LogInfo("Registered Altar of the Pack in Hammer/Crafting: wolf-taming unlock, no crafting station; native Wolf_cub verified.");
             }

@@ -77,8 +77,8 @@ namespace WolfShrine
             ZDO data = view.GetZDO(); var pending = data.GetString(Pending, "");
             if (pending.Length > 0) return GetHoverName() + "\nRitual in progress — keep the space beside the shrine clear.";
             double remaining = TimeAt(data, Next) - Now;
-            string warmth = remaining > 0 ? "\nResting: " + Math.Ceiling(remaining) + " seconds" : "";
-            return Localization.instance.Localize(GetHoverName() + " — " + selectedTier + "-star cub\nBorn tamed; " + Plugin.HealthBonus.Value.ToString("0.#") + "× health through adulthood.\n" + CostText(selectedTier) + warmth + "\n[<color=yellow>$KEY_Use</color>] Review offering\n[<color=yellow>$KEY_AltPlace + $KEY_Use</color>] Next star tier");
+            string resting = remaining > 0 ? "\nResting: " + Math.Ceiling(remaining) + " seconds" : "";
+            return Localization.instance.Localize(GetHoverName() + " — " + selectedTier + "-star cub\nBorn tamed; " + Plugin.HealthBonus.Value.ToString("0.#") + "× health through adulthood.\n" + CostText(selectedTier) + resting + "\n[<color=yellow>$KEY_Use</color>] Review offering\n[<color=yellow>$KEY_AltPlace + $KEY_Use</color>] Next star tier");
         }
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
         public bool Interact(Humanoid user, bool hold, bool alt)
@@ -116,15 +116,15 @@ namespace WolfShrine
         {
             // 16 is 4 m squared: the player must be alive and within 4 m.
             if (!player || !WolfUnlock.Has(player) || player.IsDead() || (player.transform.position - transform.position).sqrMagnitude > 16f) return false;
-            bool creator = false, denied = false;
+            bool permitted = false, denied = false;
             // One enabled ward covering the shrine that permits the player grants access even if
             // another covering ward does not. With no covering ward, access is open.
             foreach (PrivateArea area in UnityEngine.Object.FindObjectsByType<PrivateArea>(FindObjectsSortMode.None))
                 if (WardEnabled(area) && WardInside(area, transform.position, 0f))
                 {
-                    if (area.GetComponent<Piece>().GetCreator() == player.GetPlayerID() || WardPermitted(area, player.GetPlayerID())) creator = true; else denied = true;
+                    if (area.GetComponent<Piece>().GetCreator() == player.GetPlayerID() || WardPermitted(area, player.GetPlayerID())) permitted = true; else denied = true;
                 }
-            return creator || !denied;
+            return permitted || !denied;
         }
         private string request = "";
         private readonly HashSet<string> seen = new HashSet<string>();

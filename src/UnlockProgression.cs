@@ -90,7 +90,7 @@ namespace WolfShrine
         }
     }
 
-    [HarmonyPatch(typeof(Player), nameof(Player.HaveRequirements), new System.Type[] { typeof(Piece), typeof(Player.RequirementMode) })]
+    [HarmonyPatch(typeof(Player), nameof(Player.HaveRequirements), new Type[] { typeof(Piece), typeof(Player.RequirementMode) })]
     internal static class WolfShrineBuildKnowledge
     {
         private static void Postfix(Player __instance, Piece piece, ref bool __result)

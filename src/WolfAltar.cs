@@ -30,17 +30,17 @@ namespace WolfShrine
         /// refuses while it is set.
         /// </summary>
         internal static bool PopupOpen;
-        private static readonly System.Func<PrivateArea, bool> WardEnabled =
-            AccessTools.MethodDelegate<System.Func<PrivateArea, bool>>(
+        private static readonly Func<PrivateArea, bool> WardEnabled =
+            AccessTools.MethodDelegate<Func<PrivateArea, bool>>(
                 AccessTools.Method(typeof(PrivateArea), "IsEnabled"));
-        private static readonly System.Func<PrivateArea, Vector3, float, bool> WardInside =
-            AccessTools.MethodDelegate<System.Func<PrivateArea, Vector3, float, bool>>(
+        private static readonly Func<PrivateArea, Vector3, float, bool> WardInside =
+            AccessTools.MethodDelegate<Func<PrivateArea, Vector3, float, bool>>(
                 AccessTools.Method(typeof(PrivateArea), "IsInside"));
-        private static readonly System.Func<PrivateArea, long, bool> WardPermitted =
-            AccessTools.MethodDelegate<System.Func<PrivateArea, long, bool>>(
+        private static readonly Func<PrivateArea, long, bool> WardPermitted =
+            AccessTools.MethodDelegate<Func<PrivateArea, long, bool>>(
                 AccessTools.Method(typeof(PrivateArea), "IsPermitted"));
-        private static readonly System.Action<Inventory> InventoryChanged =
-            inventory => AccessTools.MethodDelegate<System.Action<Inventory, bool, bool>>(
+        private static readonly Action<Inventory> InventoryChanged =
+            inventory => AccessTools.MethodDelegate<Action<Inventory, bool, bool>>(
                 AccessTools.Method(typeof(Inventory), "Changed"))(inventory, false, false);
 
         /// <summary>

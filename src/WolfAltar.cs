@@ -138,7 +138,7 @@ namespace WolfShrine
             var costs = RitualPolicy.Recipe(reviewedRecipe); var inventory = player.GetInventory(); var items = inventory.GetAllItems().ToArray();
             // Affordability check only; nothing is removed here.
             if (RitualPolicy.Debit(items.Select(ItemId).ToArray(), items.Select(i => i.m_stack).ToArray(), costs) == null) { Tell("You do not have the complete offering in your inventory."); yield break; }
-            Vector3 point; if (!SpawnPoint(out point)) { Tell("Clear dry ground beside the shrine before offering."); yield break; }
+            if (!SpawnPoint(out Vector3 _)) { Tell("Clear dry ground beside the shrine before offering."); yield break; }
             // A fresh token per attempt, so Response ignores replies to earlier attempts.
             requesting = true; answered = granted = false; request = Guid.NewGuid().ToString("N"); expectedOwner = view.GetZDO().GetOwner();
             // Both waits below measure from this one start, so the reply and the ownership handoff
@@ -169,9 +169,8 @@ namespace WolfShrine
         private void Commit(Player player, int tier, string recipe, Dictionary<string,int> costs)
         {
             var data = view.GetZDO(); Inventory inventory; ItemDrop.ItemData[] items; int[] before, debit;
-            Vector3 point;
             // Verify the complete spatial, state and cost preconditions before any irreversible state change/debit.
-            if (!OwnLease() || data.GetInt(LeaseTier,0) != tier || data.GetString(Pending,"").Length > 0 || TimeAt(data,Next) > Now || !SpawnPoint(out point))
+            if (!OwnLease() || data.GetInt(LeaseTier,0) != tier || data.GetString(Pending,"").Length > 0 || TimeAt(data,Next) > Now || !SpawnPoint(out Vector3 _))
             { Tell("Shrine conditions changed. Nothing consumed."); return; }
             // The inventory is read again and the debit plan recomputed, because stacks may have
             // changed during the wait.
